@@ -1,10 +1,13 @@
 /*
- * Test fixture: starts a redis-server on a free loopback port and stops it afterwards, and builds
- * service providers the way a back-end service joins the library, through AddTokenProcessor.
+ * Test fixture: starts a redis-server and the carrier token server stand-in on free loopback ports
+ * and stops them afterwards, and builds service providers the way a back-end service joins the
+ * library, through AddTokenProcessor.
  */
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MileTia.Common.Extensions;
@@ -17,6 +20,7 @@ public sealed class Servers : IDisposable
     public const string CryptoIV = "ZmVkY2JhOTg3NjU0MzIxMA==";
 
     private readonly Process redis;
+    private readonly WebApplication stub;
 
     public Servers()
     {
@@ -28,9 +32,25 @@ public sealed class Servers : IDisposable
         })!;
         this.redis.BeginOutputReadLine();
         WaitForPort(port);
+
+        this.StubUrl = $"http://127.0.0.1:{FreePort()}/";
+        this.stub = CarrierTokenServer.Program.Build(["--urls", this.StubUrl]);
+        this.stub.StartAsync().GetAwaiter().GetResult();
     }
 
     public string RedisConnection { get; }
+
+    public string StubUrl { get; }
+
+    /// <summary>
+    /// Follows the stand-in's authorize step as a user's browser would and returns the code.
+    /// </summary>
+    public async Task<string> AuthorizationCode(string carrier, string clientId, string redirectUri)
+    {
+        using HttpClient browser = new(new HttpClientHandler { AllowAutoRedirect = false });
+        HttpResponseMessage response = await browser.GetAsync($"{this.StubUrl}{carrier}/authorize?client_id={clientId}&redirect_uri={redirectUri}");
+        return QueryHelpers.ParseQuery(response.Headers.Location!.Query)["code"]!;
+    }
 
     public ServiceProvider Provider(string instanceName = "test:")
     {
@@ -49,6 +69,7 @@ public sealed class Servers : IDisposable
 
     public void Dispose()
     {
+        this.stub.StopAsync().GetAwaiter().GetResult();
         this.redis.Kill();
         this.redis.WaitForExit();
     }
