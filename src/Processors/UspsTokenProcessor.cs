@@ -176,7 +176,7 @@ public class UspsTokenProcessor : IUspsTokenProcessor
                         this.tokenManager.SaveToken(tokenKey, cacheResponse);
 
                         token.ExpiresAt = cacheResponse.ExpiresAt!.Value;
-                        token.RefreshTokenExpiresAt = cacheResponse.ExpiresAt!.Value;
+                        token.RefreshTokenExpiresAt = cacheResponse.RefreshTokenExpiresAt!.Value;
                         token.RefreshToken = unencryptedRefresh;
                         token.AccessToken = unencryptedAccess;
                     }
@@ -194,14 +194,14 @@ public class UspsTokenProcessor : IUspsTokenProcessor
                     // ExpiresAt 10:00 and now 10:00 give 0 hours, which already triggers it.
                     if (now.Subtract(cacheResponse.ExpiresAt!.Value).TotalHours >= 0)
                     {
-                        // This request sends the decrypted cached refresh token to the fixed USPS
-                        // endpoint, not the caller's TokenUri and RefreshToken.
+                        // This request sends the decrypted cached refresh token, not the caller's
+                        // RefreshToken, to the caller's TokenUri.
                         IResult<GetTokenResponse> result = await GetTokenRefresh(new GetTokenRequest()
                         {
                             ClientId = getTokenRequest.ClientId,
                             ClientSecret = getTokenRequest.ClientSecret,
                             RefreshToken = unencryptedRefresh,
-                            TokenUri = "https://apis.usps.com/oauth2/v3/token"
+                            TokenUri = getTokenRequest.TokenUri
                         });
 
                         if (result.Succeeded)
@@ -225,7 +225,7 @@ public class UspsTokenProcessor : IUspsTokenProcessor
                             this.tokenManager.SaveToken(tokenKey, cacheResponse);
 
                             token.ExpiresAt = cacheResponse.ExpiresAt!.Value;
-                            token.RefreshTokenExpiresAt = cacheResponse.ExpiresAt!.Value;
+                            token.RefreshTokenExpiresAt = cacheResponse.RefreshTokenExpiresAt!.Value;
                             token.RefreshToken = unencryptedRefresh;
                             token.AccessToken = unencryptedAccess;
                         }
@@ -346,7 +346,7 @@ public class UspsTokenProcessor : IUspsTokenProcessor
             // The ! asserts that the token is non-null, so the caller must supply one.
             paymentToken.PaymentAuthorizationToken = CryptoUtility.Encrypt(cryptoKey, paymentToken.PaymentAuthorizationToken!);
             string tokenJson = JsonUtility<PaymentToken>.Serialize(paymentToken);
-            await this.cache.SetStringAsync(tokenKey,tokenJson);
+            await this.cache.SetStringAsync(tokenKey,tokenJson, options);
             this.tokenManager.SaveToken(tokenKey, paymentToken);
 
             

@@ -6,6 +6,7 @@ using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.DependencyInjection;
 using MileTia.Common.Interfaces;
 using MileTia.Common.Models;
+using MileTia.Common.Utilities;
 
 namespace MileTia.Common.Tests;
 
@@ -46,6 +47,7 @@ public class UspsTests(Servers servers)
 
         GetTokenResponse token = (await first.GetRequiredService<IUspsTokenProcessor>().GetTokenRefreshAndSave(request)).Data!;
         Assert.NotEmpty(token.AccessToken!);
+        Assert.True(token.RefreshTokenExpiresAt > token.ExpiresAt);
         string cached = (await first.GetRequiredService<IDistributedCache>().GetStringAsync(":Test:PostalSharedToken:shared"))!;
         Assert.DoesNotContain(token.AccessToken!, cached);
         Assert.Equal(token.AccessToken, (await second.GetRequiredService<IUspsTokenProcessor>().GetTokenRefreshAndSave(request)).Data!.AccessToken);
@@ -53,6 +55,28 @@ public class UspsTests(Servers servers)
         request.ForceNew = true;
         using ServiceProvider third = servers.Provider("usps:");
         Assert.NotEqual(token.AccessToken, (await third.GetRequiredService<IUspsTokenProcessor>().GetTokenRefreshAndSave(request)).Data!.AccessToken);
+    }
+
+    [Fact]
+    public async Task CachedTokenWhoseAccessTokenExpiredIsRefreshedAtTheCallersTokenUri()
+    {
+        AESKey key = new() { Key = Servers.CryptoKey, IV = Servers.CryptoIV };
+        GetTokenResponse pair = await Pair();
+        using ServiceProvider provider = servers.Provider("usps-expired:"), other = servers.Provider("usps-expired:");
+        IDistributedCache cache = provider.GetRequiredService<IDistributedCache>();
+        await cache.SetStringAsync(":Test:PostalSharedToken:expired", JsonUtility<GetTokenResponse>.Serialize(new GetTokenResponse
+        {
+            AccessToken = CryptoUtility.Encrypt(key, "stale"), ExpiresAt = DateTime.UtcNow.AddMinutes(-1),
+            RefreshToken = CryptoUtility.Encrypt(key, pair.RefreshToken!), RefreshTokenExpiresAt = pair.RefreshTokenExpiresAt
+        }));
+
+        GetTokenRequest request = Request(null);
+        request.TokenName = "expired";
+        GetTokenResponse token = (await provider.GetRequiredService<IUspsTokenProcessor>().GetTokenRefreshAndSave(request)).Data!;
+        Assert.NotEmpty(token.AccessToken!);
+        Assert.NotEqual("stale", token.AccessToken);
+        Assert.Equal(pair.RefreshTokenExpiresAt, token.RefreshTokenExpiresAt);
+        Assert.Equal(token.AccessToken, (await other.GetRequiredService<IUspsTokenProcessor>().GetTokenRefreshAndSave(request)).Data!.AccessToken);
     }
 
     [Fact]
@@ -65,6 +89,17 @@ public class UspsTests(Servers servers)
         Assert.Equal("pay", (await usps.GetUspsPaymentToken("main")).Data!.PaymentAuthorizationToken);
         Assert.Equal("pay", (await usps.GetUspsPaymentToken("main")).Data!.PaymentAuthorizationToken);
         Assert.Equal("pay", (await other.GetRequiredService<IUspsTokenProcessor>().GetUspsPaymentToken("main")).Data!.PaymentAuthorizationToken);
+    }
+
+    [Fact]
+    public async Task ExpiredPaymentTokenIsNotSaved()
+    {
+        using ServiceProvider provider = servers.Provider("payment:");
+        IResult saved = await provider.GetRequiredService<IUspsTokenProcessor>().SavePaymentToken("old",
+            new PaymentToken { PaymentAuthorizationToken = "pay", ExpiresAtUtc = DateTime.UtcNow.AddMinutes(-1) });
+        Assert.False(saved.Succeeded);
+        Assert.NotEmpty(saved.Messages.Single());
+        Assert.Null((await provider.GetRequiredService<IUspsTokenProcessor>().GetUspsPaymentToken("old")).Data);
     }
 
     private GetTokenRequest Request(string? refreshToken)
