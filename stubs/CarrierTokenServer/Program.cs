@@ -37,21 +37,28 @@ public static class Program
         Dictionary<string, object>? Grant(string clientId, string? grantType, string? code, string? redirectUri, string? refreshToken)
         {
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            bool granted = grantType switch
+            {
+                "client_credentials" => true,
+                "authorization_code" => code != null && codes.TryRemove(code, out var bound) && bound == (clientId, redirectUri),
+                "refresh_token" => refreshToken != null && refreshTokens.TryGetValue(refreshToken, out var issued)
+                    && issued.ClientId == clientId && now < issued.IssuedAt + refreshSeconds * 1000L,
+                _ => false
+            };
+            if (!granted)
+            {
+                return null;
+            }
+            if (grantType == "authorization_code")
+            {
+                refreshToken = NewToken();
+                refreshTokens[refreshToken] = (clientId, now);
+            }
             Dictionary<string, object> answer = new()
             {
                 ["token_type"] = "Bearer", ["client_id"] = clientId, ["status"] = "approved",
                 ["access_token"] = NewToken(), ["issued_at"] = now, ["expires_in"] = accessSeconds
             };
-            if (grantType == "authorization_code" && code != null && codes.TryRemove(code, out var bound) && bound == (clientId, redirectUri))
-            {
-                refreshToken = NewToken();
-                refreshTokens[refreshToken] = (clientId, now);
-            }
-            else if (grantType != "client_credentials" && !(grantType == "refresh_token" && refreshToken != null
-                && refreshTokens.TryGetValue(refreshToken, out var issued) && issued.ClientId == clientId && now < issued.IssuedAt + refreshSeconds * 1000L))
-            {
-                return null;
-            }
             if (grantType != "client_credentials")
             {
                 answer["refresh_token"] = refreshToken!;
