@@ -90,9 +90,9 @@ namespace MileTia.Common.Processors
                 }
                 else
                 {
-                    // A failed status leaves ResponseCode at its default, so the delete-and-retry
-                    // below does not run for it.
-                    createTokenResponse = new CreateTokenResponse();
+                    // A failed status throws HttpRequestException with that status, so the
+                    // delete-and-retry below does not run for it.
+                    response.EnsureSuccessStatusCode();
                 }
 
 
@@ -104,6 +104,7 @@ namespace MileTia.Common.Processors
                     // second create request is used.
                     await httpClient.PostAsJsonAsync(request.TokenUri + "/delete", apiUserInfo);
                     response = await httpClient.PostAsJsonAsync(request.TokenUri, apiUserInfo);
+                    response.EnsureSuccessStatusCode();
                     createTokenResponse = await response.Content.ReadFromJsonAsync<CreateTokenResponse>();
                 }
 

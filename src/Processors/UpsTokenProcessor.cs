@@ -39,18 +39,19 @@ namespace MileTia.Common.Processors
 
                 nvc.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
                 nvc.Headers.ContentType.CharSet = "UTF-8";
+                var httpRequest = new HttpRequestMessage(HttpMethod.Post, new Uri(tokenUri)) { Content = nvc };
 
                 // disable 100 continue for UPS.  UPS doesnt close the connection after responding with 100, which makes further use of the 
                 // http connection fail.
-                httpClient.DefaultRequestHeaders.ExpectContinue = false;
+                httpRequest.Headers.ExpectContinue = false;
 
                 // Basic Auth clientid:password - base64
                 var encodedCredentials = StringUtility.ConvertToBase64(getTokenRequest.ClientId + ":" + getTokenRequest.ClientSecret);
-                // Sets the header on the shared HttpClient, so it stays on every later request
-                // made through this client.
-                httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
+                // Sets the header on this request alone, so calls for other clients that share the
+                // HttpClient keep their own credentials.
+                httpRequest.Headers.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
 
-                var response = await httpClient.PostAsync(new Uri(tokenUri), nvc);
+                var response = await httpClient.SendAsync(httpRequest);
                 getTokenResponse = await ProcessGetTokenResponse(response);
                 tokenManager.SaveToken(getTokenRequest, getTokenResponse);
             }
@@ -73,16 +74,17 @@ namespace MileTia.Common.Processors
 
             nvc.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
             nvc.Headers.ContentType.CharSet = "UTF-8";
+            var httpRequest = new HttpRequestMessage(HttpMethod.Post, new Uri(tokenUri)) { Content = nvc };
 
             // disable 100 continue for UPS.  UPS doesnt close the connection after responding with 100, which makes further use of the 
             // http connection fail.
-            httpClient.DefaultRequestHeaders.ExpectContinue = false;
+            httpRequest.Headers.ExpectContinue = false;
 
             // Basic Auth clientid:password - base64
             var encodedCredentials = StringUtility.ConvertToBase64(getTokenRequest.ClientId + ":" + getTokenRequest.ClientSecret);
-            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
+            httpRequest.Headers.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
 
-            var response = await httpClient.PostAsync(new Uri(tokenUri), nvc);
+            var response = await httpClient.SendAsync(httpRequest);
             return await ProcessGetTokenResponse(response);
         }
 
@@ -103,16 +105,17 @@ namespace MileTia.Common.Processors
 
             nvc.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
             nvc.Headers.ContentType.CharSet = "UTF-8";
+            var httpRequest = new HttpRequestMessage(HttpMethod.Post, new Uri(refreshTokenUri)) { Content = nvc };
 
             // disable 100 continue for UPS.  UPS doesnt close the connection after responding with 100, which makes further use of the 
             // http connection fail.
-            httpClient.DefaultRequestHeaders.ExpectContinue = false;
+            httpRequest.Headers.ExpectContinue = false;
 
             // Basic Auth clientid:password - base64
             var encodedCredentials = StringUtility.ConvertToBase64(getTokenRequest.ClientId + ":" + getTokenRequest.ClientSecret);
-            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
+            httpRequest.Headers.Authorization = new AuthenticationHeaderValue("Basic", encodedCredentials);
 
-            var response = await httpClient.PostAsync(new Uri(refreshTokenUri), nvc);
+            var response = await httpClient.SendAsync(httpRequest);
             return await ProcessGetTokenResponse(response);
         }
 

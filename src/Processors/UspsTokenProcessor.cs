@@ -99,8 +99,7 @@ public class UspsTokenProcessor : IUspsTokenProcessor
     /// <summary>
     /// Returns a decrypted token pair for TokenName. It reads the in-process manager first, then
     /// the distributed cache under a lock, and calls the token endpoint only when needed. When a
-    /// refresh fails, nothing is cached and the method still returns Success with an empty token,
-    /// so callers should also check AccessToken.
+    /// refresh fails, nothing is cached and the refresh's failed result is logged and returned.
     /// </summary>
     public async Task<IResult<GetTokenResponse>> GetTokenRefreshAndSave(GetTokenRequest getTokenRequest)
     {
@@ -180,6 +179,11 @@ public class UspsTokenProcessor : IUspsTokenProcessor
                         token.RefreshToken = unencryptedRefresh;
                         token.AccessToken = unencryptedAccess;
                     }
+                    else
+                    {
+                        this.logger.LogError("GetTokenRefreshAndSave " + string.Join(" ", result.Messages));
+                        return result;
+                    }
                 }
                 else
                 {
@@ -228,6 +232,11 @@ public class UspsTokenProcessor : IUspsTokenProcessor
                             token.RefreshTokenExpiresAt = cacheResponse.RefreshTokenExpiresAt!.Value;
                             token.RefreshToken = unencryptedRefresh;
                             token.AccessToken = unencryptedAccess;
+                        }
+                        else
+                        {
+                            this.logger.LogError("GetTokenRefreshAndSave " + string.Join(" ", result.Messages));
+                            return result;
                         }
                     }
                     else

@@ -68,7 +68,7 @@ public class CarrierTests(Servers servers)
     }
 
     [Fact]
-    public async Task PsvTokenIsSharedEncryptedThroughRedisAndRenewedWhenTheUserNameExists()
+    public async Task PsvTokenIsSharedEncryptedThroughRedisAndRenewedWhenTheUserNameExistsAndARefusalThrows()
     {
         AESKey key = new() { Key = Servers.CryptoKey, IV = Servers.CryptoIV };
         GetTokenRequest request = new() { TokenUri = servers.StubUrl + "psv/token", ClientId = "psv-user", ClientSecret = CryptoUtility.Encrypt(key, "psv-password") };
@@ -84,6 +84,10 @@ public class CarrierTests(Servers servers)
         Assert.NotEqual(token, renewed);
         // The first provider's stored token no longer validates, so it gets a new one too.
         Assert.NotEqual(token, (await first.GetRequiredService<IPsvTokenProcessor>().GetToken(request)).AccessToken);
+
+        request.ClientSecret = CryptoUtility.Encrypt(key, "wrong");
+        using ServiceProvider refused = servers.Provider("psv-refused:");
+        await Assert.ThrowsAsync<HttpRequestException>(() => refused.GetRequiredService<IPsvTokenProcessor>().GetToken(request));
     }
 
     private async Task<GetTokenResponse> UpsPair()
