@@ -12,6 +12,6 @@ public interface ITokenManager
     GetTokenResponse? GetToken(GetTokenRequest getTokenRequest);
     GetTokenResponse? GetToken(string tokenKey);
     void SaveToken(GetTokenRequest getTokenRequest, GetTokenResponse getTokenResponse);
-    void SaveToken(string TokenKey, GetTokenResponse getTokenResponse);
+    void SaveToken(string tokenKey, GetTokenResponse getTokenResponse);
     void SaveToken(string tokenKey, PaymentToken paymentToken);
 }

@@ -21,11 +21,11 @@ namespace MileTia.Common.Processors
         private readonly IDistributedCache cache;
         private readonly IDistributedLockManager lockManager;
 
-        public PsvTokenProcessor(IDistributedCache cache, IDistributedLockManager lockManager, HttpClient httpClient, IConfiguration configuration, ITokenManager tokenManger, ILogger<PsvTokenProcessor> logger)
+        public PsvTokenProcessor(IDistributedCache cache, IDistributedLockManager lockManager, HttpClient httpClient, IConfiguration configuration, ITokenManager tokenManager, ILogger<PsvTokenProcessor> logger)
         {
             this.httpClient = httpClient;
             this.configuration = configuration;
-            this.tokenManager = tokenManger;
+            this.tokenManager = tokenManager;
             this.logger = logger;
             this.cache = cache;
             this.lockManager = lockManager;
