@@ -40,7 +40,6 @@ namespace MileTia.Common.Processors
             // token is used without checking it against the server.
             if (getTokenResponse == null)
             {
-                var TokenUri = getTokenRequest.TokenUri;
                 var nvc = new FormUrlEncodedContent(new[]
                 {
                     new KeyValuePair<string, string>("grant_type", "client_credentials"),
@@ -51,7 +50,7 @@ namespace MileTia.Common.Processors
                 nvc.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
                 nvc.Headers.ContentType.CharSet = "UTF-8";
 
-                HttpRequestMessage request = new(HttpMethod.Post, TokenUri) { Content = nvc };
+                HttpRequestMessage request = new(HttpMethod.Post, getTokenRequest.TokenUri) { Content = nvc };
                 HttpResponseMessage response = await httpClient.SendAsync(request);
 
                 if (!response.IsSuccessStatusCode)

@@ -31,7 +31,6 @@ namespace MileTia.Common.Processors
             GetTokenResponse getTokenResponse = tokenManager.GetToken(getTokenRequest);
             if (getTokenResponse == null)
             {
-                var tokenUri = getTokenRequest.TokenUri;
                 var nvc = new FormUrlEncodedContent(new[]
                 {
                     new KeyValuePair<string, string>("grant_type", "client_credentials"),
@@ -39,7 +38,7 @@ namespace MileTia.Common.Processors
 
                 nvc.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
                 nvc.Headers.ContentType.CharSet = "UTF-8";
-                var httpRequest = new HttpRequestMessage(HttpMethod.Post, new Uri(tokenUri)) { Content = nvc };
+                var httpRequest = new HttpRequestMessage(HttpMethod.Post, new Uri(getTokenRequest.TokenUri)) { Content = nvc };
 
                 // disable 100 continue for UPS.  UPS doesnt close the connection after responding with 100, which makes further use of the 
                 // http connection fail.
@@ -64,7 +63,6 @@ namespace MileTia.Common.Processors
         /// </summary>
         public async Task<GetTokenResponse> GetTokenByAuthCode(GetTokenRequest getTokenRequest)
         {
-            var tokenUri = getTokenRequest.TokenUri;
             var nvc = new FormUrlEncodedContent(new[]
             {
                     new KeyValuePair<string, string>("grant_type", "authorization_code"),
@@ -74,7 +72,7 @@ namespace MileTia.Common.Processors
 
             nvc.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
             nvc.Headers.ContentType.CharSet = "UTF-8";
-            var httpRequest = new HttpRequestMessage(HttpMethod.Post, new Uri(tokenUri)) { Content = nvc };
+            var httpRequest = new HttpRequestMessage(HttpMethod.Post, new Uri(getTokenRequest.TokenUri)) { Content = nvc };
 
             // disable 100 continue for UPS.  UPS doesnt close the connection after responding with 100, which makes further use of the 
             // http connection fail.
