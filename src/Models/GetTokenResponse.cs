@@ -11,10 +11,10 @@ public class GetTokenResponse
         
     }
 
-    public GetTokenResponse(string token,long tokenIssuedAt,int expiresIn,string? refreshToken = null! ,long refreshTokenIssuedAt = default, int refreshTokenExpiresIn = default)
+    public GetTokenResponse(string token,long tokenIssuedAt,int expiresIn,string? refreshToken = null,long refreshTokenIssuedAt = default, int refreshTokenExpiresIn = default)
     {
         AccessToken = token;
-        DateTime dateTime = new(1970, 1, 1, 0, 0, 0, 0, DateTimeKind.Utc);
+        DateTime dateTime = DateTime.UnixEpoch;
         
         // Issue times are in milliseconds and lifetimes in seconds. For example, tokenIssuedAt
         // 1,000,000 and expiresIn 3600 give 16 min 40 s after the Unix epoch plus one hour, which
